@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Allevo.Core.Settings;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Allevo.Core.Tests
@@ -59,7 +60,11 @@ namespace Allevo.Core.Tests
                 SettingsLocation.SetSharedFolder(product, Dir);
                 Assert.Equal(Dir, ((FolderSettingsBackend)SettingsLocation.Resolve(product)).Folder);
             }
-            finally { SettingsLocation.SetSharedFolder(product, null); }
+            finally
+            {
+                SettingsLocation.SetSharedFolder(product, null);
+                Registry.CurrentUser.DeleteSubKeyTree(@"Software\VeltaVio\" + product, false);
+            }
         }
     }
 }
