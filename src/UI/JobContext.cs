@@ -38,7 +38,7 @@ namespace Allevo.Core.UI
         /// <summary>Öğe sayısı; 0 = bilinmiyor.</summary>
         public int Total { get; set; }
         /// <summary>Sonucu eklenmiş öğe sayısı.</summary>
-        public int Done { get; private set; }
+        public int Done => Results.Count;
         public string StepName { get; set; }
         public string Current { get; private set; }
         public TimeSpan Elapsed => _watch.Elapsed;
@@ -72,11 +72,7 @@ namespace Allevo.Core.UI
         /// <summary>Geçerli öğenin sonucunu ekler.</summary>
         public void Add(ResultStatus status, string message)
         {
-            OnOwner(() =>
-            {
-                Results.Add(new JobResult { Item = Current, Status = status, Message = message });
-                Done++;
-            });
+            OnOwner(() => Results.Add(new JobResult { Item = Current, Status = status, Message = message }));
         }
 
         private void OnOwner(Action change)
