@@ -32,6 +32,27 @@ namespace Allevo.Core.Tests
         }
 
         [Fact]
+        public void CustomNumberFormatWithColourAndTextIsNotADate()
+        {
+            var book = new XlsxWriter();
+            book.AddSheet("Stock").AppendRow(new object[] { 42, -7 });
+            string path = PathOf("formats.xlsx");
+            book.Save(path);
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Update))
+            {
+                var entry = zip.GetEntry("xl/styles.xml");
+                string styles;
+                using (var r = new StreamReader(entry.Open())) styles = r.ReadToEnd();
+                entry.Delete();
+                int last = styles.LastIndexOf("<xf numFmtId=\"0\"", StringComparison.Ordinal);
+                styles = styles.Substring(0, last) + "<xf numFmtId=\"164\"" + styles.Substring(last + 16);
+                styles = styles.Replace("<fonts", "<numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"#,##0 &quot;adet&quot;;[Red]-#,##0\"/></numFmts><fonts");
+                using (var w = new StreamWriter(zip.CreateEntry("xl/styles.xml").Open())) w.Write(styles);
+            }
+            Assert.Equal(new[] { "42", "-7" }, XlsxReader.Read(path)[0]);
+        }
+
+        [Fact]
         public void SheetWithImageHoldsDrawingAndMedia()
         {
             byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3 };
