@@ -10,7 +10,7 @@ using Allevo.Core.Text;
 
 namespace Allevo.Core.UI
 {
-    /// <summary>İş İzleme penceresi (Bölüm 5.8).</summary>
+    /// <summary>İş İzleme penceresi.</summary>
     public partial class JobWindow : AllevoWindow
     {
         /// <summary>
@@ -64,7 +64,7 @@ namespace Allevo.Core.UI
                 _ctx.Count(ResultStatus.Error), _ctx.Count(ResultStatus.Skipped),
                 _ctx.Elapsed.ToString(@"hh\:mm\:ss"));
 
-            // bölüm 5.8: son satıra otomatik kaydırma (yalnız sorunlar filtresi kapalıyken)
+            // Son satıra otomatik kaydırma (yalnız sorunlar filtresi kapalıyken)
             if (_ctx.Results.Count > 0 && OnlyProblems.IsChecked != true)
             {
                 // Scrolling to the last row is skipped while the problems filter is on, because
@@ -89,7 +89,7 @@ namespace Allevo.Core.UI
             CloseButton.IsEnabled = true;
             ExportButton.IsEnabled = _ctx.Results.Count > 0;
 
-            // 5.18: hatasız/uyarısız tamamlanan "toplu" işlerde pencere kapanır (bilgi diyalogu yok)
+            // Hatasız/uyarısız tamamlanan "toplu" işlerde pencere kapanır (bilgi diyalogu yok)
             if (closeIfClean && _ctx.Count(ResultStatus.Error) == 0 && _ctx.Count(ResultStatus.Warning) == 0)
             {
                 // Close goes through OnClosing; _finished is already true there, so no cancel

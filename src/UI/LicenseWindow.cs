@@ -11,7 +11,7 @@ using Allevo.Core.Localization;
 
 namespace Allevo.Core.UI
 {
-    /// <summary>Lisans durumu ve etkinleştirme penceresi (Bölüm 4.18).</summary>
+    /// <summary>Lisans durumu ve etkinleştirme penceresi.</summary>
     public partial class LicenseWindow : AllevoWindow
     {
         private readonly LicenseManager _mgr;
