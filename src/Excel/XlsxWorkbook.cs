@@ -105,7 +105,7 @@ namespace Allevo.Core.Excel
         {
             // Numbers in the XML must use the invariant format, with a dot as the decimal
             // separator and no grouping, whatever the user's locale.
-            var map = CultureInfo.InvariantCulture;
+            var invariant = CultureInfo.InvariantCulture;
             var sb = new StringBuilder(64 * 1024);
             sb.Append("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>");
             sb.Append("<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\">");
@@ -118,7 +118,7 @@ namespace Allevo.Core.Excel
                 sb.Append("<cols>");
                 foreach (var kv in _widths.OrderBy(k => k.Key))
                     sb.Append("<col min=\"").Append(kv.Key + 1).Append("\" max=\"").Append(kv.Key + 1)
-                      .Append("\" width=\"").Append(kv.Value.ToString(map)).Append("\" customWidth=\"1\"/>");
+                      .Append("\" width=\"").Append(kv.Value.ToString(invariant)).Append("\" customWidth=\"1\"/>");
                 sb.Append("</cols>");
             }
 
@@ -128,7 +128,7 @@ namespace Allevo.Core.Excel
             {
                 sb.Append("<row r=\"").Append(row.Key + 1).Append('"');
                 if (_heights.TryGetValue(row.Key, out var h))
-                    sb.Append(" ht=\"").Append(h.ToString(map)).Append("\" customHeight=\"1\"");
+                    sb.Append(" ht=\"").Append(h.ToString(invariant)).Append("\" customHeight=\"1\"");
                 sb.Append('>');
                 foreach (var cell in row.Value)
                 {
@@ -141,13 +141,13 @@ namespace Allevo.Core.Excel
                     if (v == null) sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st).Append("\"/>");
                     else if (v is DateTime dt)
                         sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st).Append("\"><v>")
-                          .Append(dt.ToOADate().ToString(map)).Append("</v></c>");
+                          .Append(dt.ToOADate().ToString(invariant)).Append("</v></c>");
                     else if (v is bool b)
                         sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st).Append("\" t=\"b\"><v>")
                           .Append(b ? 1 : 0).Append("</v></c>");
                     else if (v is int || v is long || v is double || v is float || v is decimal)
-                        sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st == 0 ? (int)XlsxStyle.Number : st)
-                          .Append("\"><v>").Append(Convert.ToDouble(v, map).ToString("R", map)).Append("</v></c>");
+                        sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st == (int)XlsxStyle.Normal ? (int)XlsxStyle.Number : st)
+                          .Append("\"><v>").Append(Convert.ToDouble(v, invariant).ToString("R", invariant)).Append("</v></c>");
                     else
                         sb.Append("<c r=\"").Append(r).Append("\" s=\"").Append(st)
                           .Append("\" t=\"inlineStr\"><is><t xml:space=\"preserve\">")
