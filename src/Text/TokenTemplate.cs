@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 namespace Allevo.Core.Text
@@ -84,7 +85,7 @@ namespace Allevo.Core.Text
             string value = BuiltIn(name, arg) ?? (resolver != null ? resolver(name, arg) : null);
             // Filters apply left to right and each sees the previous output, so "ascii|upper" and
             // "upper|ascii" may differ for Turkish letters.
-            foreach (var f in System.Linq.Enumerable.Skip(parts, 1)) value = ApplyFilter(value, f.Trim());
+            foreach (var f in parts.Skip(1)) value = ApplyFilter(value, f.Trim());
             return value ?? string.Empty;
         }
 

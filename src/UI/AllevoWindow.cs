@@ -33,7 +33,7 @@ namespace Allevo.Core.UI
             {
                 if (_theme == null)
                 {
-                    var ignore = PackUriHelper.UriSchemePack;     // pack:// kaydı
+                    _ = PackUriHelper.UriSchemePack;     // pack:// kaydı
                     _theme = new ResourceDictionary
                     {
                         Source = new Uri("pack://application:,,,/Allevo.Core;component/UI/Theme.xaml",

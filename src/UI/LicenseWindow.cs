@@ -178,8 +178,7 @@ namespace Allevo.Core.UI
 
         private void OnBuy(object sender, RoutedEventArgs e)
         {
-            var lang = L.Language;
-            var url = "https://vendor.example/" + lang + "/products/addons/pricing";
+            var url = "https://vendor.example/" + L.Language + "/products/addons/pricing";
             Msg.Guard(() => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }));
         }
 
